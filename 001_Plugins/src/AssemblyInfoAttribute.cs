@@ -1,0 +1,7 @@
+using System;
+
+namespace Plugins {
+   class AssemblyInfoAttribute : Attribute {
+      public AssemblyInfoAttribute(string str) { }
+   }
+}

@@ -1,0 +1,60 @@
+using System;
+using ClientPlugins.Timelines.GoogleCalendar.Settings;
+using ClientPlugins.Timelines.GoogleCalendar.Wizard;
+using Oblatix.ManicTime.Client.ActivityTimelines;
+using Oblatix.ManicTime.Client.Views;
+using Oblatix.ManicTime.Common.ObjectBuilding;
+using Oblatix.ManicTime.Common.Plugins.Timelines.Generic.GenericSingleGroup;
+using Oblatix.ManicTime.Common.WebTopics;
+using Oblatix.ManicTime.Plugins;
+using Oblatix.ManicTime.Plugins.Timelines;
+using Oblatix.ManicTime.Shared.Ioc;
+using Oblatix.ManicTime.Shared.Plugins;
+using Oblatix.ManicTime.Shared.Plugins.Next;
+using Oblatix.ManicTime.Shared.Plugins.ServiceProviders.Manager;
+
+namespace ClientPlugins.Timelines.GoogleCalendar
+{
+    [Oblatix.ManicTime.Shared.Plugins.Plugin]
+    public class GoogleCalendarLoaderPlugin
+    {
+        /// <summary>
+        /// Both type names hold the same string, and the registrations below mix them: the
+        /// TimelineType gets SourceTypeName while the registries are keyed by TimelineTypeName.
+        /// Changing one without the other would split these registrations across two keys.
+        /// </summary>
+        public const string SourceTypeName = "ManicTime/GoogleCalendar";
+        public const string TimelineTypeName = "ManicTime/GoogleCalendar";
+        private const string GoogleCalendarName = "ManicTime.Plugin.GoogleCalendar.Name";
+
+        public GoogleCalendarLoaderPlugin(
+            IServiceLocator serviceLocator,
+            ITranslator translator,
+            ITimelineTypeRegistry timelineTypeRegistry,
+            ISourceTypeRegistry sourceTypeRegistry,
+            IObjectBuilder objectBuilder,
+            PluginContext pluginContext,
+            IServiceRegistry serviceRegistry)
+        {
+            serviceRegistry.RegisterInstance(new GoogleCalendarService(pluginContext.GetPluginInstallationDirectoryPath()));
+            serviceRegistry.RegisterInstance<GoogleCalendarImporter>();
+
+            // One loader instance is built here and shared by the source type registration below.
+            var googleCalendarDayViewLoader = objectBuilder.Build<GoogleCalendarDayViewLoader>();
+
+            // The display name is a lambda, so the text is translated each time it is read.
+            var googleCalendarTimelineType = new TimelineType(pluginContext.GetPluginInstallationDirectoryPath(), SourceTypeName, () => translator.Translate(GoogleCalendarName));
+
+            timelineTypeRegistry.RegisterTimelineType(googleCalendarTimelineType);
+            // Each call builds a new timeline. Its id generator ignores its argument and returns a
+            // fresh Guid in "N" format, which is 32 hex digits with no hyphens.
+            timelineTypeRegistry.RegisterTimelineFactory(TimelineTypeName, () => new GoogleCalendarTimeline(googleCalendarTimelineType, SourceTypeName, TimelineTypeName, x => Guid.NewGuid().ToString("N")));
+            timelineTypeRegistry.RegisterTimelineEntityFactory<GenericSingleGroupActivity>(TimelineTypeName, () => new GenericSingleGroupActivity());
+
+            sourceTypeRegistry.RegisterSourceType(TimelineTypeName, googleCalendarDayViewLoader);
+            sourceTypeRegistry.RegisterSourceTypeUiFactory(TimelineTypeName, () => serviceLocator.GetInstance<AddGoogleCalendarTimelineViewModel>());
+            sourceTypeRegistry.RegisterSourceTypeSettingsFactory(TimelineTypeName, new SourceTypeSettings(new SourceTypeDescription(new SourceType(TimelineTypeName, () => translator.Translate(GoogleCalendarName), 5), WebTopicType.HelpAddGoogleTimeline), 50, () => translator.Translate("ManicTime.Plugin.GoogleCalendar.WizardPages.ProviderSelection.Description.Detail1.Title")));
+            sourceTypeRegistry.RegisterActivityFetcher(TimelineTypeName, objectBuilder.Build<GoogleCalendarActivityFetcher>());
+        }
+    }
+}

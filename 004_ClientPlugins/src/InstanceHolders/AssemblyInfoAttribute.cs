@@ -1,0 +1,11 @@
+using System;
+
+namespace InstanceHolders
+{
+    class AssemblyInfoAttribute : Attribute
+    {
+        public AssemblyInfoAttribute(string str)
+        {
+        }
+    }
+}
