@@ -18,7 +18,7 @@ namespace Plugins.AutoCAD {
          return string.Equals(application.ProcessName, "RSAPP", StringComparison.OrdinalIgnoreCase);
       }
 
-      DocumentInfo GetActiveDocument() {
+      protected override DocumentInfo GetActiveDocument() {
          dynamic robotApplication = null;
          dynamic activeDocument = null;
          try {

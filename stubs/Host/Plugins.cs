@@ -1,0 +1,158 @@
+// Stand-in for the host's service container and plug-in start: registrations, constructor
+// injection by reflection, and the [Plugin] classes of an assembly built through the container.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Oblatix.ManicTime.Shared.Ioc;
+
+namespace Oblatix.ManicTime.Shared
+{
+    public interface IGlobalAppSettingsSnapshot
+    {
+        string DataDir();
+    }
+
+    public class GlobalAppSettingsSnapshot : IGlobalAppSettingsSnapshot
+    {
+        private readonly string _dataDir;
+
+        public GlobalAppSettingsSnapshot(string dataDir)
+        {
+            _dataDir = dataDir;
+        }
+
+        public string DataDir()
+        {
+            return _dataDir;
+        }
+    }
+}
+
+namespace Oblatix.ManicTime.Shared.Plugins
+{
+    [AttributeUsage(AttributeTargets.Class)]
+    public class PluginAttribute : Attribute
+    {
+    }
+
+    public interface IServiceRegistry
+    {
+        void RegisterInstance<T>(T instance);
+    }
+}
+
+namespace Oblatix.ManicTime.Shared.Ioc
+{
+    using Oblatix.ManicTime.Shared.Plugins;
+
+    public class ServiceContainer : IServiceRegistry
+    {
+        private readonly Dictionary<Type, List<object>> _instances = new Dictionary<Type, List<object>>();
+
+        public ServiceContainer()
+        {
+            RegisterInstance<IServiceRegistry>(this);
+        }
+
+        public void RegisterInstance<T>(T instance)
+        {
+            lock (_instances)
+            {
+                List<object> instances;
+                if (!_instances.TryGetValue(typeof(T), out instances))
+                    _instances[typeof(T)] = instances = new List<object>();
+                instances.Add(instance);
+            }
+        }
+
+        public IEnumerable<T> GetAllInstances<T>()
+        {
+            lock (_instances)
+            {
+                List<object> instances;
+                return _instances.TryGetValue(typeof(T), out instances) ? instances.Cast<T>().ToArray() : new T[0];
+            }
+        }
+
+        public object Resolve(Type type)
+        {
+            lock (_instances)
+            {
+                List<object> instances;
+                if (_instances.TryGetValue(type, out instances))
+                    return instances.Last();
+            }
+            if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(Func<>))
+            {
+                return GetType().GetMethod(nameof(MakeFactory), BindingFlags.NonPublic | BindingFlags.Instance)
+                    .MakeGenericMethod(type.GetGenericArguments()[0]).Invoke(this, null);
+            }
+            if (type.IsInterface || type.IsAbstract)
+                throw new InvalidOperationException("Nothing is registered for " + type.FullName);
+            return Build(type);
+        }
+
+        /// <summary>
+        /// Calls the constructor with the most parameters; a parameter takes the first extra value
+        /// of its type, else what the container resolves for it.
+        /// </summary>
+        public object Build(Type type, params object[] extras)
+        {
+            var constructor = type.GetConstructors().OrderByDescending(c => c.GetParameters().Length).First();
+            var arguments = constructor.GetParameters()
+                .Select(p => extras.FirstOrDefault(p.ParameterType.IsInstanceOfType) ?? Resolve(p.ParameterType))
+                .ToArray();
+            return constructor.Invoke(arguments);
+        }
+
+        private Func<T> MakeFactory<T>()
+        {
+            return () => (T)Resolve(typeof(T));
+        }
+    }
+}
+
+namespace Oblatix.ManicTime.Shared.Plugins.ServiceProviders.Manager
+{
+    public class PluginContext
+    {
+        public PluginContext(Assembly assembly, string contentDir)
+        {
+            Assembly = assembly;
+            AssemblyDir = Path.GetDirectoryName(assembly.Location);
+            ContentDir = contentDir;
+        }
+
+        public Assembly Assembly { get; private set; }
+        public string AssemblyDir { get; private set; }
+        public string ContentDir { get; private set; }
+    }
+
+    public class PluginManager
+    {
+        private readonly ServiceContainer _container;
+        private readonly IGlobalAppSettingsSnapshot _settings;
+
+        public PluginManager(ServiceContainer container, IGlobalAppSettingsSnapshot settings)
+        {
+            _container = container;
+            _settings = settings;
+        }
+
+        /// <summary>
+        /// Builds each public [Plugin] class of the assembly through the container, with the
+        /// assembly's own context; its content folder lies under the data folder.
+        /// </summary>
+        public object[] Load(string assemblyPath)
+        {
+            var assembly = Assembly.LoadFrom(Path.GetFullPath(assemblyPath));
+            var context = new PluginContext(assembly, Path.Combine(_settings.DataDir(), "PluginContent", assembly.GetName().Name));
+            return assembly.GetExportedTypes()
+                .Where(t => t.IsClass && !t.IsAbstract && t.IsDefined(typeof(PluginAttribute), false))
+                .Select(t => _container.Build(t, context))
+                .ToArray();
+        }
+    }
+}
