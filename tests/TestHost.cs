@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+using Oblatix.ManicTime.Client;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.Ioc;
 using Oblatix.ManicTime.Shared.Plugins.ServiceProviders.Manager;
@@ -12,15 +13,14 @@ namespace Tests
     /// </summary>
     public class TestHost
     {
-        public ServiceContainer Container { get; } = new ServiceContainer();
+        public ServiceContainer Container { get; }
         public string DataDir { get; }
 
         public TestHost(params string[] pluginFiles)
         {
             DataDir = NewTempDir();
-            var settings = new GlobalAppSettingsSnapshot(DataDir);
-            Container.RegisterInstance<IGlobalAppSettingsSnapshot>(settings);
-            var manager = new PluginManager(Container, settings);
+            Container = ClientHost.CreateContainer(DataDir);
+            var manager = new PluginManager(Container, Container.GetInstance<IGlobalAppSettingsSnapshot>());
             foreach (var pluginFile in pluginFiles)
                 manager.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, pluginFile));
         }

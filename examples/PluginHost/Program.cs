@@ -4,9 +4,19 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Globalization;
 using System.Reflection;
+using System.Threading;
+using System.Xml.Linq;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 using ManicTime.Client.Tracker.Win.EventTracking.Publishers.ApplicationTracking.Handlers.DocumentTracking;
+using Oblatix.ManicTime.Client;
+using Oblatix.ManicTime.Client.ActivityTimelines;
+using Oblatix.ManicTime.Client.Main.Plugins;
+using Oblatix.ManicTime.Client.Views.DayView;
+using Oblatix.ManicTime.Plugins;
+using Oblatix.ManicTime.Plugins.Activities;
+using Oblatix.ManicTime.Plugins.Timelines;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.Ioc;
 using Oblatix.ManicTime.Shared.Plugins.ServiceProviders.Manager;
@@ -15,7 +25,10 @@ namespace PluginHost
 {
     public static class Program
     {
-        private const string Usage = "Usage: PluginHost [--data <dir>] track <plugin.dll>...";
+        private const string Usage = "Usage: PluginHost [--data <dir>] track <plugin.dll>...\n" +
+                                     "       PluginHost [--data <dir>] plugins <plugin.dll>...\n" +
+                                     "       PluginHost [--data <dir>] day <plugin.dll> <timeline.xml> <from> <to>\n" +
+                                     "       PluginHost [--data <dir>] search <plugin.dll> <timeline.xml> <first day> <last day> [query]";
 
         public static int Main(string[] args)
         {
@@ -33,23 +46,158 @@ namespace PluginHost
                 return 1;
             }
 
-            var container = new ServiceContainer();
-            var settings = new GlobalAppSettingsSnapshot(Path.GetFullPath(dataDir));
-            container.RegisterInstance<IGlobalAppSettingsSnapshot>(settings);
-            var manager = new PluginManager(container, settings);
+            var container = ClientHost.CreateContainer(Path.GetFullPath(dataDir));
+            var hostServices = container.RegisteredTypes.ToArray();
+            var manager = new PluginManager(container, container.GetInstance<IGlobalAppSettingsSnapshot>());
+            var verb = arguments[0];
+            var pluginFiles = verb == "track" || verb == "plugins" ? arguments.Skip(1) : arguments.Skip(1).Take(1);
+            var plugins = pluginFiles.SelectMany(manager.Load).ToArray();
 
-            switch (arguments[0])
+            switch (verb)
             {
                 case "track":
-                    var plugins = arguments.Skip(1).SelectMany(manager.Load).ToArray();
                     Track(container, Console.In);
-                    foreach (var plugin in plugins.OfType<IDisposable>())
-                        plugin.Dispose();
-                    return 0;
+                    break;
+                case "plugins":
+                    PrintRegistrations(container, plugins, hostServices);
+                    break;
+                case "day" when arguments.Count == 5:
+                    Day(container, LoadTimeline(container, arguments[2]), ParseDate(arguments[3]), ParseDate(arguments[4]));
+                    break;
+                case "search" when arguments.Count >= 5:
+                    Search(container, LoadTimeline(container, arguments[2]), ToDayNumber(ParseDate(arguments[3])), ToDayNumber(ParseDate(arguments[4])),
+                        arguments.Count > 5 ? string.Join(" ", arguments.Skip(5)) : null);
+                    break;
                 default:
                     Console.WriteLine(Usage);
                     return 1;
             }
+            foreach (var plugin in plugins.OfType<IDisposable>())
+                plugin.Dispose();
+            return 0;
+        }
+
+        private static DateTime ParseDate(string text)
+        {
+            return DateTime.Parse(text, CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>
+        /// The host's day number: whole days since 0001-01-01.
+        /// </summary>
+        private static int ToDayNumber(DateTime date)
+        {
+            return (int)(date.Date.Ticks / TimeSpan.TicksPerDay);
+        }
+
+        /// <summary>
+        /// Reads a timeline as the host stores it after its wizard made it, and creates it through
+        /// the factory registered for its type.
+        /// </summary>
+        private static Timeline LoadTimeline(ServiceContainer container, string file)
+        {
+            var xml = XElement.Load(file);
+            Func<string, string> value = name => (string)xml.Element(name);
+            var timeline = container.GetInstance<ITimelineFactory>().Create(value("TypeName"), value("GenericTypeName") ?? value("TypeName"));
+            timeline.SourceTypeName = value("SourceTypeName") ?? timeline.TypeName;
+            timeline.DisplayName = value("DisplayName");
+            timeline.SourceAddress = value("SourceAddress");
+            if (value("TextData") != null)
+                timeline.TextData = value("TextData").Trim();
+            return timeline;
+        }
+
+        private static void Day(ServiceContainer container, Timeline timeline, DateTime from, DateTime to)
+        {
+            var results = new List<Tuple<DayViewLoadResult, Exception>>();
+            var loaded = new ManualResetEvent(false);
+            var loader = container.GetInstance<SourceTypeRegistry>().DayViewLoaders[timeline.SourceTypeName];
+            loader.BeginLoad(new Dictionary<Timeline, object> { { timeline, null } }, from, to, (result, error) =>
+            {
+                lock (results)
+                    results.Add(Tuple.Create(result[timeline], error));
+                loaded.Set();
+            });
+            if (!loaded.WaitOne(TimeSpan.FromSeconds(60)))
+                Console.WriteLine("error: no answer from the day view loader");
+            Thread.Sleep(200);
+
+            Console.WriteLine("Timeline {0} ({1})", timeline.DisplayName, timeline.TypeName);
+            lock (results)
+            {
+                foreach (var result in results)
+                {
+                    if (result.Item2 != null)
+                        Console.WriteLine("  error {0}: {1}", result.Item2.GetType().Name, result.Item2.Message);
+                    else
+                        foreach (var activity in result.Item1.Activities.OrderBy(a => a.StartTime))
+                            Console.WriteLine(Describe(activity));
+                }
+            }
+        }
+
+        private static void Search(ServiceContainer container, Timeline timeline, int firstDay, int lastDay, string query)
+        {
+            var fetcher = container.GetInstance<SourceTypeRegistry>().ActivityFetchers[timeline.SourceTypeName];
+            Console.WriteLine("Timeline {0} ({1})", timeline.DisplayName, timeline.TypeName);
+            try
+            {
+                foreach (var activity in fetcher.Enumerate(new[] { timeline }, firstDay, lastDay, query, false))
+                    Console.WriteLine(Describe(activity));
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine("  error {0}: {1}", ex.GetType().Name, ex.Message);
+            }
+        }
+
+        private static string Describe(Activity activity)
+        {
+            return string.Format(CultureInfo.InvariantCulture, "  {0:yyyy-MM-dd HH:mm} - {1:yyyy-MM-dd HH:mm}  {2}  group={3} #{4:X6}  data={5}",
+                activity.StartTime, activity.EndTime, activity.DisplayName,
+                activity.Group?.DisplayName, (activity.Group?.Color ?? 0) & 0xFFFFFF, activity.AdditionalData);
+        }
+
+        private static void PrintRegistrations(ServiceContainer container, object[] plugins, Type[] hostServices)
+        {
+            var timelineTypes = container.GetInstance<TimelineTypeRegistry>();
+            var sourceTypes = container.GetInstance<SourceTypeRegistry>();
+            Console.WriteLine("plugins:");
+            foreach (var plugin in plugins)
+                Console.WriteLine("  {0}", plugin.GetType().FullName);
+            Console.WriteLine("timeline types:");
+            foreach (var type in timelineTypes.TimelineTypes)
+                Console.WriteLine("  {0}  display={1} spec={2} multiple={3}", type.Name, type.GetDefaultDisplayName(), type.Spec?.Name, type.AllowMultipleInstances);
+            Console.WriteLine("timeline factories:");
+            foreach (var factory in timelineTypes.TimelineFactories)
+                Console.WriteLine("  {0} -> {1}", factory.Key, factory.Value().GetType().Name);
+            Console.WriteLine("entity factories:");
+            foreach (var factory in timelineTypes.EntityFactories)
+                Console.WriteLine("  {0} -> {1}", factory.Key, factory.Value().GetType().Name);
+            Console.WriteLine("source types:");
+            foreach (var type in sourceTypes.SourceTypes)
+                Console.WriteLine("  {0}  display={1} order={2} help={3} icon={4} description={5}",
+                    type.Name, type.DisplayName, type.ForceHelpVisibilityOrder, type.HelpTopic, type.Icon32Path, type.GetDescription?.Invoke());
+            PrintSourceTypeEntries("day view loaders:", sourceTypes.DayViewLoaders.ToDictionary(e => e.Key, e => e.Value.GetType().Name));
+            PrintSourceTypeEntries("day view updaters:", sourceTypes.DayViewUpdaters.ToDictionary(e => e.Key, e => e.Value.GetType().Name));
+            PrintSourceTypeEntries("activity fetchers:", sourceTypes.ActivityFetchers.ToDictionary(e => e.Key, e => e.Value.GetType().Name));
+            PrintSourceTypeEntries("wizard view model factories:", sourceTypes.AddTimelineViewModelFactories.ToDictionary(e => e.Key, e => e.Value.Method.ReturnType.Name));
+            Console.WriteLine("day commands:");
+            foreach (var command in container.GetInstance<DayCommandRegistry>().Commands)
+                Console.WriteLine("  {0} {1} {2}", command.Item2, command.Item3?.ToString() ?? "-", command.Item1.Name);
+            Console.WriteLine("toolbar:");
+            foreach (var entry in container.GetInstance<DayToolbarRegistry>().Entries)
+                Console.WriteLine("  {0} {1} {2}", entry.Item2 == null ? "group" : "command in " + entry.Item2, entry.Item3, entry.Item1.Name);
+            Console.WriteLine("services:");
+            foreach (var type in container.RegisteredTypes.Except(hostServices))
+                Console.WriteLine("  {0}: {1}", type.Name, string.Join(", ", container.GetAllInstances(type).Select(i => i.GetType().Name)));
+        }
+
+        private static void PrintSourceTypeEntries(string title, Dictionary<string, string> entries)
+        {
+            Console.WriteLine(title);
+            foreach (var entry in entries)
+                Console.WriteLine("  {0} -> {1}", entry.Key, entry.Value);
         }
 
         /// <summary>

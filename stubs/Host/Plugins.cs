@@ -43,17 +43,70 @@ namespace Oblatix.ManicTime.Shared.Plugins
     }
 }
 
+namespace Oblatix.ManicTime.Common.ObjectBuilding
+{
+    public interface IObjectBuilder
+    {
+        T Build<T>(params ConstructorParameter[] parameters);
+    }
+
+    /// <summary>
+    /// A value that Build passes to the constructor parameter of its type.
+    /// </summary>
+    public class ConstructorParameter
+    {
+        public object Value { get; private set; }
+
+        public static ConstructorParameter Create(object value)
+        {
+            return new ConstructorParameter { Value = value };
+        }
+    }
+}
+
 namespace Oblatix.ManicTime.Shared.Ioc
 {
+    using Oblatix.ManicTime.Common.ObjectBuilding;
     using Oblatix.ManicTime.Shared.Plugins;
 
-    public class ServiceContainer : IServiceRegistry
+    public interface IServiceLocator
+    {
+        T GetInstance<T>();
+    }
+
+    public class ServiceContainer : IServiceRegistry, IServiceLocator, IObjectBuilder
     {
         private readonly Dictionary<Type, List<object>> _instances = new Dictionary<Type, List<object>>();
 
         public ServiceContainer()
         {
             RegisterInstance<IServiceRegistry>(this);
+            RegisterInstance<IServiceLocator>(this);
+            RegisterInstance<IObjectBuilder>(this);
+        }
+
+        public IEnumerable<Type> RegisteredTypes
+        {
+            get { lock (_instances) return _instances.Keys.ToArray(); }
+        }
+
+        public T GetInstance<T>()
+        {
+            return (T)Resolve(typeof(T));
+        }
+
+        public T Build<T>(params ConstructorParameter[] parameters)
+        {
+            return (T)Build(typeof(T), parameters.Select(p => p.Value).ToArray());
+        }
+
+        public IEnumerable<object> GetAllInstances(Type type)
+        {
+            lock (_instances)
+            {
+                List<object> instances;
+                return _instances.TryGetValue(type, out instances) ? instances.ToArray() : new object[0];
+            }
         }
 
         public void RegisterInstance<T>(T instance)
@@ -69,11 +122,7 @@ namespace Oblatix.ManicTime.Shared.Ioc
 
         public IEnumerable<T> GetAllInstances<T>()
         {
-            lock (_instances)
-            {
-                List<object> instances;
-                return _instances.TryGetValue(typeof(T), out instances) ? instances.Cast<T>().ToArray() : new T[0];
-            }
+            return GetAllInstances(typeof(T)).Cast<T>().ToArray();
         }
 
         public object Resolve(Type type)
@@ -123,7 +172,10 @@ namespace Oblatix.ManicTime.Shared.Plugins.ServiceProviders.Manager
             Assembly = assembly;
             AssemblyDir = Path.GetDirectoryName(assembly.Location);
             ContentDir = contentDir;
+            Spec = new PluginSpec(assembly.GetName().Name);
         }
+
+        public PluginSpec Spec { get; private set; }
 
         public Assembly Assembly { get; private set; }
         public string AssemblyDir { get; private set; }

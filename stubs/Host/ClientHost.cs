@@ -1,0 +1,36 @@
+// Stand-in for the client's start of its plug-in services: one container serving the registries,
+// the timeline factories, the translator and the password encryptor to the plug-ins.
+using Oblatix.ManicTime.Client.ActivityTimelines;
+using Oblatix.ManicTime.Client.Main.Plugins;
+using Oblatix.ManicTime.Plugins;
+using Oblatix.ManicTime.Plugins.Timelines;
+using Oblatix.ManicTime.Shared;
+using Oblatix.ManicTime.Shared.Ioc;
+
+namespace Oblatix.ManicTime.Client
+{
+    public static class ClientHost
+    {
+        public static ServiceContainer CreateContainer(string dataDir)
+        {
+            var container = new ServiceContainer();
+            var timelineTypeRegistry = new TimelineTypeRegistry();
+            var sourceTypeRegistry = new SourceTypeRegistry();
+            var dayCommandRegistry = new DayCommandRegistry();
+            var dayToolbarRegistry = new DayToolbarRegistry();
+            container.RegisterInstance<IGlobalAppSettingsSnapshot>(new GlobalAppSettingsSnapshot(dataDir));
+            container.RegisterInstance(timelineTypeRegistry);
+            container.RegisterInstance<ITimelineTypeRegistry>(timelineTypeRegistry);
+            container.RegisterInstance(sourceTypeRegistry);
+            container.RegisterInstance<ISourceTypeRegistry>(sourceTypeRegistry);
+            container.RegisterInstance(dayCommandRegistry);
+            container.RegisterInstance<IDayCommandRegistry>(dayCommandRegistry);
+            container.RegisterInstance(dayToolbarRegistry);
+            container.RegisterInstance<IDayToolbarRegistry>(dayToolbarRegistry);
+            container.RegisterInstance<ITranslator>(new Translator());
+            container.RegisterInstance<ITimelineFactory>(new TimelineFactory(timelineTypeRegistry));
+            container.RegisterInstance<ITimelineEntityFactory>(new TimelineEntityFactory(timelineTypeRegistry));
+            return container;
+        }
+    }
+}
