@@ -14,6 +14,7 @@ using Oblatix.ManicTime.Client;
 using Oblatix.ManicTime.Client.ActivityTimelines;
 using Oblatix.ManicTime.Client.Main.Plugins;
 using Oblatix.ManicTime.Client.Views.DayView;
+using Oblatix.ManicTime.Common;
 using Oblatix.ManicTime.Plugins;
 using Oblatix.ManicTime.Plugins.Activities;
 using Oblatix.ManicTime.Plugins.Timelines;

@@ -31,35 +31,9 @@ namespace Oblatix.ManicTime.Plugins
         }
     }
 
-    public interface ITimelineFactory
-    {
-        Timeline Create(string typeName, string genericTypeName);
-    }
-
     public interface ITimelineEntityFactory
     {
         T Create<T>(Timeline timeline) where T : class;
-    }
-
-    /// <summary>
-    /// Creates timelines through the factory registered for their type, else as a generic timeline.
-    /// </summary>
-    public class TimelineFactory : ITimelineFactory
-    {
-        private readonly TimelineTypeRegistry _registry;
-
-        public TimelineFactory(TimelineTypeRegistry registry)
-        {
-            _registry = registry;
-        }
-
-        public Timeline Create(string typeName, string genericTypeName)
-        {
-            Func<Timeline> factory;
-            return _registry.TimelineFactories.TryGetValue(typeName, out factory)
-                ? factory()
-                : new Timeline(_registry.TimelineTypes.FirstOrDefault(t => t.Name == typeName), typeName, genericTypeName, t => t.TypeName);
-        }
     }
 
     /// <summary>
@@ -88,6 +62,35 @@ namespace Oblatix.ManicTime.Plugins
                 }
             }
             return Activator.CreateInstance<T>();
+        }
+    }
+}
+
+namespace Oblatix.ManicTime.Common
+{
+    public interface ITimelineFactory
+    {
+        Timeline Create(string typeName, string genericTypeName);
+    }
+
+    /// <summary>
+    /// Creates timelines through the factory registered for their type, else as a generic timeline.
+    /// </summary>
+    public class TimelineFactory : ITimelineFactory
+    {
+        private readonly TimelineTypeRegistry _registry;
+
+        public TimelineFactory(TimelineTypeRegistry registry)
+        {
+            _registry = registry;
+        }
+
+        public Timeline Create(string typeName, string genericTypeName)
+        {
+            Func<Timeline> factory;
+            return _registry.TimelineFactories.TryGetValue(typeName, out factory)
+                ? factory()
+                : new Timeline(_registry.TimelineTypes.FirstOrDefault(t => t.Name == typeName), typeName, genericTypeName, t => t.TypeName);
         }
     }
 }
@@ -217,12 +220,20 @@ namespace Oblatix.ManicTime.Plugins.Timelines
 
 namespace Oblatix.ManicTime.Plugins.Groups
 {
-    public class Group
+    using Oblatix.ManicTime.Common.Core.Activities;
+
+    public class Group : ICanSetDisplayKey
     {
         public string SourceId { get; set; }
+        public string DisplayKey { get; private set; }
         public string DisplayName { get; set; }
         public int Color { get; set; }
         public byte[] Icon16 { get; set; }
+
+        public void SetDisplayKey(string displayKey)
+        {
+            DisplayKey = displayKey;
+        }
     }
 }
 

@@ -4,6 +4,7 @@ using Oblatix.ManicTime.Client.ActivityTimelines;
 using Oblatix.ManicTime.Client.Main.Plugins;
 using Oblatix.ManicTime.Plugins;
 using Oblatix.ManicTime.Plugins.Timelines;
+using Oblatix.ManicTime.Common;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.Ioc;
 

@@ -40,6 +40,7 @@ namespace Oblatix.ManicTime.Shared.Plugins
     public interface IServiceRegistry
     {
         void RegisterInstance<T>(T instance);
+        void RegisterInstance<T>();
     }
 }
 
@@ -83,6 +84,11 @@ namespace Oblatix.ManicTime.Shared.Ioc
             RegisterInstance<IServiceRegistry>(this);
             RegisterInstance<IServiceLocator>(this);
             RegisterInstance<IObjectBuilder>(this);
+        }
+
+        public void RegisterInstance<T>()
+        {
+            RegisterInstance((T)Build(typeof(T)));
         }
 
         public IEnumerable<Type> RegisteredTypes
@@ -201,10 +207,25 @@ namespace Oblatix.ManicTime.Shared.Plugins.ServiceProviders.Manager
         {
             var assembly = Assembly.LoadFrom(Path.GetFullPath(assemblyPath));
             var context = new PluginContext(assembly, Path.Combine(_settings.DataDir(), "PluginContent", assembly.GetName().Name));
-            return assembly.GetExportedTypes()
-                .Where(t => t.IsClass && !t.IsAbstract && t.IsDefined(typeof(PluginAttribute), false))
+            return LoadableTypes(assembly)
+                .Where(t => t.IsPublic && t.IsClass && !t.IsAbstract && t.IsDefined(typeof(PluginAttribute), false))
                 .Select(t => _container.Build(t, context))
                 .ToArray();
+        }
+
+        /// <summary>
+        /// A type whose base can't be loaded here (a WPF view under Mono) is passed over.
+        /// </summary>
+        private static Type[] LoadableTypes(Assembly assembly)
+        {
+            try
+            {
+                return assembly.GetTypes();
+            }
+            catch (ReflectionTypeLoadException ex)
+            {
+                return ex.Types.Where(t => t != null).ToArray();
+            }
         }
     }
 }

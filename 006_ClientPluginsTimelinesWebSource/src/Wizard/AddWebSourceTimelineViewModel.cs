@@ -5,7 +5,6 @@ using Oblatix.ManicTime.Client.Views;
 using Oblatix.ManicTime.Common;
 using Oblatix.ManicTime.Common.Core;
 using Oblatix.ManicTime.Common.Localization;
-using Oblatix.ManicTime.Common.Validation;
 
 namespace ClientPlugins.Timelines.WebSource.Wizard
 {
