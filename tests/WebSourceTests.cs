@@ -2,6 +2,7 @@ using System;
 using System.Collections.Specialized;
 using ClientPlugins.Timelines.WebSource;
 using ClientPlugins.Timelines.WebSource.Wizard;
+using StandInServers;
 using Xunit;
 
 namespace Tests
@@ -20,7 +21,7 @@ namespace Tests
         public void TimelineIsReadFromTheUrlForTheRange()
         {
             NameValueCollection query = null;
-            using (var server = new LoopbackServer(request => { query = request.QueryString; return Document; }))
+            using (var server = new HttpServer(0, context => { query = context.Request.QueryString; HttpServer.Respond(context, 200, Document); }))
             {
                 var address = new WebSourceTimelineSourceAddress { Url = server.Url + "feed", Username = "u", Password = "p" };
                 var timeline = HttpHelper.GetTimelineAsync(address, new DateTime(2026, 12, 14), new DateTime(2026, 12, 15)).Result;
@@ -47,7 +48,7 @@ namespace Tests
         [Fact]
         public void DocumentOfAnotherFormFailsTheRead()
         {
-            using (var server = new LoopbackServer(request => "<not a timeline/>"))
+            using (var server = new HttpServer(0, context => HttpServer.Respond(context, 200, "<not a timeline/>")))
             {
                 var address = new WebSourceTimelineSourceAddress { Url = server.Url };
                 Assert.ThrowsAny<Exception>(() => HttpHelper.GetTimelineAsync(address, DateTime.Today, DateTime.Today.AddDays(1)).Result);

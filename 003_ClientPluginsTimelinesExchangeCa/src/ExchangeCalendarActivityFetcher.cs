@@ -6,6 +6,7 @@ using Oblatix.ManicTime.Common.Servers.Repositories;
 using Oblatix.ManicTime.Plugins;
 using Oblatix.ManicTime.Plugins.Activities;
 using Oblatix.ManicTime.Plugins.Timelines;
+using ManicTime.Client;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar
 {
@@ -24,8 +25,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 		}
 
 		/// <summary>
-		/// Dates arrive as yyyymmdd integers, e.g. 20240315 becomes year 2024, month 3, day 15;
-		/// each timeline is fetched in turn and its events are yielded lazily, so an Exchange error
+		/// Dates arrive as the host's day numbers and are read from the start of startDate to the
+		/// start of the day after endDate; each timeline is fetched in turn and its events are yielded lazily, so an Exchange error
 		/// stops enumeration partway through.
 		/// </summary>
 		public IEnumerable<Activity> Enumerate(Timeline[] timelines, int startDate, int endDate, string query, bool matchAdditionalData)
@@ -39,8 +40,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 					timelineTextData.ExchangeCalendar,
 					() => _timelineEntityFactory.Create<Oblatix.ManicTime.Plugins.Groups.Group>(timeline),
 					() => _timelineEntityFactory.Create<Activity>(timeline),
-					new DateTime(startDate / 10000, startDate / 100 % 100, startDate % 100),
-					new DateTime(endDate / 10000, endDate / 100 % 100, endDate % 100),
+					DayStartShiftHelper.AsStartDateTime(startDate),
+					DayStartShiftHelper.AsStartDateTime(endDate + 1),
 					encrypted => _iPasswordEncryptor.Decrypt(encrypted));
 				foreach (var activity in activities)
 				{

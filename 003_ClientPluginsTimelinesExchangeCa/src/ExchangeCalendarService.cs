@@ -11,13 +11,19 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 	/// </summary>
 	public class ExchangeCalendarService
 	{
+		/// <summary>
+		/// The EWS endpoint; the MANICTIME_EWS_URL environment variable points it elsewhere.
+		/// </summary>
+		public static string ServiceAddress { get; set; } =
+			Environment.GetEnvironmentVariable("MANICTIME_EWS_URL") ?? "https://outlook.office365.com/EWS/Exchange.asmx";
+
 		public static IEnumerable<CalendarItemType> GetCalendarItems(
 			string username,
 			string password,
 			DateTime from,
 			DateTime to)
 		{
-			var exchangeService = new Uri("https://outlook.office365.com/EWS/Exchange.asmx");
+			var exchangeService = new Uri(ServiceAddress);
 			// Transport mode encrypts the channel with TLS, and the Basic credentials ride on it.
 			var binding = new BasicHttpBinding
 			{

@@ -150,6 +150,11 @@ namespace Oblatix.ManicTime.Plugins.Timelines
             get { return _displayName ?? _getDefaultDisplayName(this); }
             set { _displayName = value; }
         }
+
+        public static T GetTextData<T>(Timeline timeline) where T : class, new()
+        {
+            return new TextDataSerializer<T> { TextData = timeline.TextData }.Data;
+        }
     }
 
     /// <summary>
@@ -256,6 +261,46 @@ namespace Oblatix.ManicTime.Plugins.Activities
         public DateTime StartTime { get; set; }
         public DateTime EndTime { get; set; }
         public string AdditionalData { get; set; }
+    }
+}
+
+namespace Oblatix.ManicTime.Common.Plugins.Timelines.Generic.GenericSingleGroup
+{
+    using Oblatix.ManicTime.Common.Core.Activities;
+
+    public class GenericSingleGroupActivity : Activity, ICanSetIsActive
+    {
+        public bool IsActive { get; private set; } = true;
+
+        public void SetIsActive(bool isActive)
+        {
+            IsActive = isActive;
+        }
+    }
+}
+
+namespace Oblatix.ManicTime.Common.Servers.Repositories
+{
+    public interface IPasswordEncryptor
+    {
+        string Encrypt(string password);
+        string Decrypt(string encryptedPassword);
+    }
+
+    /// <summary>
+    /// Plain: the password's UTF-8 bytes in Base64.
+    /// </summary>
+    public class PasswordEncryptor : IPasswordEncryptor
+    {
+        public string Encrypt(string password)
+        {
+            return password == null ? null : Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(password));
+        }
+
+        public string Decrypt(string encryptedPassword)
+        {
+            return encryptedPassword == null ? null : System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(encryptedPassword));
+        }
     }
 }
 

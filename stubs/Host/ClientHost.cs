@@ -5,6 +5,7 @@ using Oblatix.ManicTime.Client.Main.Plugins;
 using Oblatix.ManicTime.Plugins;
 using Oblatix.ManicTime.Plugins.Timelines;
 using Oblatix.ManicTime.Common;
+using Oblatix.ManicTime.Common.Servers.Repositories;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.Ioc;
 
@@ -29,6 +30,7 @@ namespace Oblatix.ManicTime.Client
             container.RegisterInstance(dayToolbarRegistry);
             container.RegisterInstance<IDayToolbarRegistry>(dayToolbarRegistry);
             container.RegisterInstance<ITranslator>(new Translator());
+            container.RegisterInstance<IPasswordEncryptor>(new PasswordEncryptor());
             container.RegisterInstance<ITimelineFactory>(new TimelineFactory(timelineTypeRegistry));
             container.RegisterInstance<ITimelineEntityFactory>(new TimelineEntityFactory(timelineTypeRegistry));
             return container;

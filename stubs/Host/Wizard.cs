@@ -91,6 +91,7 @@ namespace Oblatix.ManicTime.Common
     public static class WebTopics
     {
         public const string HelpAddCustomWebTimeline = "HelpAddCustomWebTimeline";
+        public const string HelpAddExchangeTimeline = "HelpAddExchangeTimeline";
     }
 }
 
@@ -183,6 +184,14 @@ namespace Oblatix.ManicTime.Shared.Xml
 
 namespace Oblatix.ManicTime.Shared.Helpers
 {
+    public static class ThreadHelper
+    {
+        public static void QueueUserWorkItem(Action action)
+        {
+            System.Threading.ThreadPool.QueueUserWorkItem(state => action());
+        }
+    }
+
     public static class ColorHelper
     {
         public static int RgbValuesToColor(int r, int g, int b)
@@ -210,6 +219,14 @@ namespace ManicTime.Client
         public static DateTime AsStartDateTime(int day)
         {
             return new DateTime(day * TimeSpan.TicksPerDay);
+        }
+
+        /// <summary>
+        /// The stand-in host's day starts at midnight, so a day start is its own unshifted time.
+        /// </summary>
+        public static DateTime GetShiftedTime(DateTime time)
+        {
+            return time;
         }
     }
 }

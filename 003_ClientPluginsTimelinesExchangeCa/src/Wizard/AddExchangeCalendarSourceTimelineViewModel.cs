@@ -1,19 +1,15 @@
 using System;
 using System.Threading.Tasks;
 using System.Windows;
-using Oblatix.ManicTime.Client.Core.Timelines.Editors;
 using Oblatix.ManicTime.Client.Views;
 using Oblatix.ManicTime.Common;
 using Oblatix.ManicTime.Common.Core;
 using Oblatix.ManicTime.Common.Localization;
-using Oblatix.ManicTime.Common.Logging;
 using Oblatix.ManicTime.Common.Servers.Repositories;
 using Oblatix.ManicTime.Plugins;
 using Oblatix.ManicTime.Plugins.Activities;
 using Oblatix.ManicTime.Plugins.Groups;
 using Oblatix.ManicTime.Plugins.Timelines;
-using Oblatix.ManicTime.Shared.Contracts;
-using Oblatix.ManicTime.Shared.Extensions;
 using Oblatix.ManicTime.Shared.Helpers;
 using Task = System.Threading.Tasks.Task;
 
