@@ -270,6 +270,8 @@ namespace Oblatix.ManicTime.Common.Plugins.Timelines.Generic.GenericSingleGroup
 
     public class GenericSingleGroupActivity : Activity, ICanSetIsActive
     {
+        public const string EntityTypeName = "ManicTime/Generic/Group";
+
         public bool IsActive { get; private set; } = true;
 
         public void SetIsActive(bool isActive)

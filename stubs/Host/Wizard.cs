@@ -92,6 +92,7 @@ namespace Oblatix.ManicTime.Common
     {
         public const string HelpAddCustomWebTimeline = "HelpAddCustomWebTimeline";
         public const string HelpAddExchangeTimeline = "HelpAddExchangeTimeline";
+        public const string HelpAddOutlookTimeline = "HelpAddOutlookTimeline";
     }
 }
 
@@ -184,6 +185,32 @@ namespace Oblatix.ManicTime.Shared.Xml
 
 namespace Oblatix.ManicTime.Shared.Helpers
 {
+    public static class DateTimeHelper
+    {
+        /// <summary>
+        /// The stand-in host's day starts at midnight: an unshifted time is the same time.
+        /// </summary>
+        public static DateTime FromUnshiftedDateTime(DateTime time)
+        {
+            return time;
+        }
+    }
+
+    public static class RandomColorGenerator
+    {
+        /// <summary>
+        /// A random colour that is always the same for the same key.
+        /// </summary>
+        public static int GetRandomColor(string key)
+        {
+            var seed = 17;
+            foreach (var c in key ?? "")
+                seed = unchecked(seed * 31 + c);
+            var random = new Random(seed);
+            return ColorHelper.RgbValuesToColor(random.Next(64, 224), random.Next(64, 224), random.Next(64, 224));
+        }
+    }
+
     public static class ThreadHelper
     {
         public static void QueueUserWorkItem(Action action)
@@ -227,6 +254,11 @@ namespace ManicTime.Client
         public static DateTime GetShiftedTime(DateTime time)
         {
             return time;
+        }
+
+        public static DateTime AsStartDate(DateTime time)
+        {
+            return time.Date;
         }
     }
 }
