@@ -15,6 +15,17 @@ using Oblatix.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 
 namespace Oblatix.ManicTime.Plugins
 {
+    /// <summary>
+    /// Runs the work in the background.
+    /// </summary>
+    public static class Task
+    {
+        public static void RunNow(Action action)
+        {
+            System.Threading.Tasks.Task.Run(action);
+        }
+    }
+
     public interface ITranslator
     {
         string GetTranslation(string key);
@@ -261,6 +272,7 @@ namespace Oblatix.ManicTime.Plugins.Activities
         public DateTime StartTime { get; set; }
         public DateTime EndTime { get; set; }
         public string AdditionalData { get; set; }
+        public bool IsSingleDayActivity { get; set; }
     }
 }
 

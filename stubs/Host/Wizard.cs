@@ -93,6 +93,7 @@ namespace Oblatix.ManicTime.Common
         public const string HelpAddCustomWebTimeline = "HelpAddCustomWebTimeline";
         public const string HelpAddExchangeTimeline = "HelpAddExchangeTimeline";
         public const string HelpAddOutlookTimeline = "HelpAddOutlookTimeline";
+        public const string HelpAddGoogleTimeline = "HelpAddGoogleTimeline";
     }
 }
 
@@ -243,7 +244,7 @@ namespace ManicTime.Client
         /// <summary>
         /// The start of the host's day number: whole days since 0001-01-01.
         /// </summary>
-        public static DateTime AsStartDateTime(int day)
+        public static DateTime AsStartDateTime(this int day)
         {
             return new DateTime(day * TimeSpan.TicksPerDay);
         }
@@ -256,7 +257,7 @@ namespace ManicTime.Client
             return time;
         }
 
-        public static DateTime AsStartDate(DateTime time)
+        public static DateTime AsStartDate(this DateTime time)
         {
             return time.Date;
         }

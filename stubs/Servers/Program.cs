@@ -11,9 +11,12 @@ namespace StandInServers
             IDisposable server;
             if (args.Length == 5 && args[0] == "ews")
                 server = new EwsServer(int.Parse(args[1]), args[2], args[3], args[4]);
+            else if (args.Length == 3 && args[0] == "google")
+                server = new GoogleCalendarServer(int.Parse(args[1]), args[2]);
             else
             {
                 Console.WriteLine("Usage: StandInServers ews <port> <items.xml> <username> <password>");
+                Console.WriteLine("       StandInServers google <port> <calendars.json>");
                 return 1;
             }
             Console.WriteLine("Listening on 127.0.0.1:{0}", args[1]);

@@ -33,8 +33,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 
         /// <summary>
         /// Maps one Google event to an app record. Start and End must be non-null. An event with no
-        /// time of day must carry date text that matches the given format exactly. Otherwise
-        /// ParseExact throws rather than returning a default.
+        /// time of day carries its date as yyyy-MM-dd, as the calendar API writes it; other date
+        /// text makes ParseExact throw rather than return a default.
         /// </summary>
         public static CalendarEvent FromGoogleEvent(Event googleEvent)
         {
@@ -47,10 +47,10 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                 IsAllDay = !googleEvent.Start.DateTime.HasValue,
                 StartTime = googleEvent.Start.DateTime.HasValue
                     ? googleEvent.Start.DateTime.Value
-                    : DateTime.ParseExact(googleEvent.Start.Date, "DATE_FORMAT", CultureInfo.InvariantCulture),
+                    : DateTime.ParseExact(googleEvent.Start.Date, "yyyy-MM-dd", CultureInfo.InvariantCulture),
                 EndTime = googleEvent.End.DateTime.HasValue
                     ? googleEvent.End.DateTime.Value
-                    : DateTime.ParseExact(googleEvent.End.Date, "DATE_FORMAT", CultureInfo.InvariantCulture)
+                    : DateTime.ParseExact(googleEvent.End.Date, "yyyy-MM-dd", CultureInfo.InvariantCulture)
             };
         }
     }

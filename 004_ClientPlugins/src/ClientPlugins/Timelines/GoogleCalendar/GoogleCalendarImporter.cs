@@ -3,7 +3,6 @@ using System.Linq;
 using Oblatix.ManicTime.Plugins;
 using Oblatix.ManicTime.Plugins.Activities;
 using Oblatix.ManicTime.Plugins.Groups;
-using Oblatix.ManicTime.Plugins.Safe;
 using ManicTime.Client;
 
 namespace ClientPlugins.Timelines.GoogleCalendar
@@ -23,20 +22,20 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                 // One group is created per calendar and shared by all of its activities, so each
                 // calendar shows as a single coloured group.
                 var group = createGroup();
-                group.Title = c.Title;
+                group.DisplayName = c.Title;
                 group.Color = c.Color;
-                group.Id = c.Id;
+                group.SourceId = c.Id;
                 // All-day events are kept only when their start and end days cover the whole
                 // requested range, compared by day rather than time of day. Timed events are
                 // always kept.
                 return c.CalendarEvents.Where(c1 => { if (c1.IsAllDay) { return c1.StartTime.AsStartDate() <= from.AsStartDate() && c1.EndTime.AsStartDate() >= to.AsStartDate(); } else { return true; } }).Select(c1 =>
                     {
                         var activity = createActivity();
-                        activity.Title = c1.Title;
+                        activity.DisplayName = c1.Summary;
                         activity.StartTime = c1.StartTime;
                         activity.EndTime = c1.EndTime;
                         activity.Group = group;
-                        activity.Notes = c1.Notes;
+                        activity.AdditionalData = c1.Description;
                         activity.IsSingleDayActivity = c1.IsAllDay;
                         return activity;
                     });
