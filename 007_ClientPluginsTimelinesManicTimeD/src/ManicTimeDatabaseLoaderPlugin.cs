@@ -1,27 +1,15 @@
 using System.Data.Common;
-using ClientPlugins.Timelines.ManicTimeDatabase.Application;
-using ClientPlugins.Timelines.ManicTimeDatabase.Application.Actions;
-using ClientPlugins.Timelines.ManicTimeDatabase.Settings;
 using ClientPlugins.Timelines.ManicTimeDatabase.Wizard;
-using Oblatix.ManicTime.AddOns;
 using Oblatix.ManicTime.Client;
 using Oblatix.ManicTime.Client.ActivityTimelines;
-using Oblatix.ManicTime.Client.Applications;
-using Oblatix.ManicTime.Client.Uploader;
 using Oblatix.ManicTime.Client.Views;
 using Oblatix.ManicTime.Client.Views.DayView;
 using Oblatix.ManicTime.Common;
 using Oblatix.ManicTime.Common.ObjectBuilding;
-using Oblatix.ManicTime.Common.TimelineDataSource;
-using Oblatix.ManicTime.Common.TimelineDataSource.Streamer;
 using Oblatix.ManicTime.Plugins;
 using Oblatix.ManicTime.Plugins.Timelines;
-using Oblatix.ManicTime.Shared.ExtensionMethods;
 using Oblatix.ManicTime.Shared.Ioc;
 using Oblatix.ManicTime.Shared.Plugins;
-using Oblatix.ManicTime.Shared.Settings;
-using Oblatix.ManicTime.Shared.Uploader;
-using Oblatix.ManicTime.Shared.Uploader.Streaming;
 
 namespace ClientPlugins.Timelines.ManicTimeDatabase
 {

@@ -149,6 +149,8 @@ namespace Oblatix.ManicTime.Plugins.Timelines
         }
 
         public TimelineType TimelineType { get; private set; }
+        public int TimelineId { get; set; }
+        public bool IsLocal { get; set; }
         public string TypeName { get; private set; }
         public string GenericTypeName { get; private set; }
         public string SourceTypeName { get; set; }
@@ -240,7 +242,9 @@ namespace Oblatix.ManicTime.Plugins.Groups
 
     public class Group : ICanSetDisplayKey
     {
+        public int GroupId { get; set; }
         public string SourceId { get; set; }
+        public Oblatix.ManicTime.Plugins.Folders.Folder Folder { get; set; }
         public string DisplayKey { get; private set; }
         public string DisplayName { get; set; }
         public int Color { get; set; }
@@ -257,18 +261,32 @@ namespace Oblatix.ManicTime.Plugins.Folders
 {
     public class Folder
     {
+        public int FolderId { get; set; }
         public string SourceId { get; set; }
         public string DisplayName { get; set; }
     }
 }
 
+namespace Oblatix.ManicTime.Plugins.GroupLists
+{
+    public class GroupList
+    {
+        public int GroupListId { get; set; }
+        public string SourceId { get; set; }
+        public Group[] Groups { get; set; }
+    }
+}
+
 namespace Oblatix.ManicTime.Plugins.Activities
 {
+    using Oblatix.ManicTime.Plugins.GroupLists;
+
     public class Activity
     {
         public string SourceId { get; set; }
         public string DisplayName { get; set; }
         public Group Group { get; set; }
+        public GroupList GroupList { get; set; }
         public DateTime StartTime { get; set; }
         public DateTime EndTime { get; set; }
         public string AdditionalData { get; set; }
@@ -320,14 +338,19 @@ namespace Oblatix.ManicTime.Common.Servers.Repositories
 
 namespace Oblatix.ManicTime.Client.Views.DayView
 {
+    using Oblatix.ManicTime.Common.ActivityTimelines.DeletedEntities;
+
     public class DayViewLoadResult
     {
-        public DayViewLoadResult(Activity[] activities = null, Folder[] folders = null, object timestamp = null)
+        public DayViewLoadResult(Activity[] activities = null, Folder[] folders = null, object timestamp = null, DeletedEntity[] deletedEntities = null)
         {
             Activities = activities ?? new Activity[0];
             Folders = folders ?? new Folder[0];
             Timestamp = timestamp;
+            DeletedEntities = deletedEntities ?? new DeletedEntity[0];
         }
+
+        public DeletedEntity[] DeletedEntities { get; private set; }
 
         public Activity[] Activities { get; private set; }
         public Folder[] Folders { get; private set; }

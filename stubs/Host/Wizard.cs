@@ -94,6 +94,7 @@ namespace Oblatix.ManicTime.Common
         public const string HelpAddExchangeTimeline = "HelpAddExchangeTimeline";
         public const string HelpAddOutlookTimeline = "HelpAddOutlookTimeline";
         public const string HelpAddGoogleTimeline = "HelpAddGoogleTimeline";
+        public const string HelpAddManicTimeDatabaseTimeline = "HelpAddManicTimeDatabaseTimeline";
     }
 }
 
