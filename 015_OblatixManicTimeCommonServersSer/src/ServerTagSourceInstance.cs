@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Oblatix.ManicTime.Common.Plugins.Timelines.Tags;
 using Oblatix.ManicTime.Common.Servers.Resources;
 using Oblatix.ManicTime.Common.Servers.Web;
 using Oblatix.ManicTime.Common.TagSources;

@@ -17,6 +17,7 @@ namespace Oblatix.ManicTime.Common.Servers.ServerTags
         public ServerTagsPlugin(IServiceRegistry serviceRegistry, IEventHub eventHub, Shared.Ioc.IServiceLocator serviceLocator)
         {
             serviceRegistry.RegisterInstance<ServerTagSourceInstanceUpdater>();
+            serviceLocator.GetInstance<TagSourceService>().RegisterTagSource("ManicTime.TagSource.ServerTags", serviceLocator.GetInstance<ServerTagSource>());
             _serverTagSourceInstanceUpdater = serviceLocator.GetInstance<ServerTagSourceInstanceUpdater>();
             eventHub.Subscribe<TagSourceServiceInitializedEvent>(_ => OnTagSourceServiceInitialized());
         }

@@ -243,6 +243,7 @@ namespace Oblatix.ManicTime.Plugins.Groups
     public class Group : ICanSetDisplayKey
     {
         public int GroupId { get; set; }
+        public Oblatix.ManicTime.Plugins.Timelines.Timeline Timeline { get; set; }
         public string SourceId { get; set; }
         public Oblatix.ManicTime.Plugins.Folders.Folder Folder { get; set; }
         public string DisplayKey { get; private set; }
@@ -269,11 +270,25 @@ namespace Oblatix.ManicTime.Plugins.Folders
 
 namespace Oblatix.ManicTime.Plugins.GroupLists
 {
-    public class GroupList
+    using Oblatix.ManicTime.Plugins.Groups;
+    using Oblatix.ManicTime.Plugins.Timelines;
+
+    public class GroupList : System.Collections.Generic.IEnumerable<Group>
     {
         public int GroupListId { get; set; }
         public string SourceId { get; set; }
         public Group[] Groups { get; set; }
+        public Timeline Timeline { get; set; }
+
+        public System.Collections.Generic.IEnumerator<Group> GetEnumerator()
+        {
+            return ((System.Collections.Generic.IEnumerable<Group>)Groups).GetEnumerator();
+        }
+
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
     }
 }
 
@@ -285,6 +300,7 @@ namespace Oblatix.ManicTime.Plugins.Activities
     {
         public string SourceId { get; set; }
         public string DisplayName { get; set; }
+        public Timeline Timeline { get; set; }
         public Group Group { get; set; }
         public GroupList GroupList { get; set; }
         public DateTime StartTime { get; set; }

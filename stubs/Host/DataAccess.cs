@@ -64,15 +64,24 @@ namespace Oblatix.ManicTime.Shared.Database
     }
 
     /// <summary>
-    /// The client's own database: a new one at the current schema for each connection.
+    /// Connections to the client's own database file, which is made at the current schema when it
+    /// is new.
     /// </summary>
     public class ClientDatabaseConnectionPool : IDbConnectionPool
     {
+        private readonly string _path;
+
+        public ClientDatabaseConnectionPool(string path)
+        {
+            _path = path;
+        }
+
         public IDbConnection GetConnection()
         {
-            var connection = new SqlCeConnection("Data Source=:memory:");
+            var connection = new SqlCeConnection("Data Source=" + _path);
             connection.Open();
-            DatabaseSchema.Create(connection);
+            if (connection.ExecuteScalar<int>("select count(*) from sqlite_master", new KeyValuePair<string, object>[0]) == 0)
+                DatabaseSchema.Create(connection);
             return connection;
         }
 
@@ -121,7 +130,7 @@ namespace Oblatix.ManicTime.Shared.Database
             }
         }
 
-        internal static IDbCommand CreateCommand(string sql, params KeyValuePair<string, object>[] parameters)
+        public static IDbCommand CreateCommand(string sql, params KeyValuePair<string, object>[] parameters)
         {
             var command = new SqlCeCommand(sql);
             foreach (var parameter in parameters)
@@ -132,7 +141,7 @@ namespace Oblatix.ManicTime.Shared.Database
         /// <summary>
         /// "Column in (@Column0, @Column1, ...)" with its parameters.
         /// </summary>
-        internal static string In(string column, IEnumerable<int> ids, List<KeyValuePair<string, object>> parameters)
+        public static string In(string column, IEnumerable<int> ids, List<KeyValuePair<string, object>> parameters)
         {
             var names = ids.Select((id, i) =>
             {
@@ -236,7 +245,8 @@ namespace Oblatix.ManicTime.Common.DataAccess
         public IEnumerable<IDbCommand> SelectGroupLists(GroupListQuery query)
         {
             var parameters = new List<KeyValuePair<string, object>>();
-            yield return DbCommandExtensions.CreateCommand("select * from GroupList where " + DbCommandExtensions.In("GroupListId", query.GroupListIds, parameters), parameters.ToArray());
+            var where = query.GroupListIds == null ? "" : " where " + DbCommandExtensions.In("GroupListId", query.GroupListIds, parameters);
+            yield return DbCommandExtensions.CreateCommand("select * from GroupList" + where, parameters.ToArray());
         }
 
         /// <summary>
@@ -344,6 +354,7 @@ namespace Oblatix.ManicTime.Common.ActivityTimelines.Activities
             Dictionary<int, Group> groups, Dictionary<int, GroupList> groupLists)
         {
             var activity = _entityFactory.Create<Activity>(timelines[dbActivity.TimelineId]);
+            activity.Timeline = timelines[dbActivity.TimelineId];
             activity.SourceId = dbActivity.ActivityId.ToString();
             activity.DisplayName = dbActivity.DisplayName;
             activity.StartTime = dbActivity.StartLocalTime;
@@ -395,12 +406,22 @@ namespace Oblatix.ManicTime.Common.ActivityTimelines.Groups
         {
             var group = _entityFactory.Create<Group>(timelines[dbGroup.TimelineId]);
             group.GroupId = dbGroup.GroupId;
+            group.Timeline = timelines[dbGroup.TimelineId];
             group.SourceId = dbGroup.GroupId.ToString();
             group.DisplayName = dbGroup.DisplayName;
             group.Color = dbGroup.Color;
             group.Folder = dbGroup.FolderId.HasValue ? folders[dbGroup.FolderId.Value] : null;
             return group;
         }
+    }
+}
+
+namespace Oblatix.ManicTime.Plugins.GroupLists
+{
+    public class GroupListQuery
+    {
+        public int[] GroupListIds { get; private set; }
+        public GroupListQuery WithGroupListIds(int[] groupListIds) { GroupListIds = groupListIds; return this; }
     }
 }
 
@@ -426,12 +447,6 @@ namespace Oblatix.ManicTime.Common.ActivityTimelines.GroupLists
         }
     }
 
-    public class GroupListQuery
-    {
-        public int[] GroupListIds { get; private set; }
-        public GroupListQuery WithGroupListIds(int[] groupListIds) { GroupListIds = groupListIds; return this; }
-    }
-
     public interface IDbGroupListCommands
     {
         IEnumerable<IDbCommand> SelectGroupLists(GroupListQuery query);
@@ -446,6 +461,7 @@ namespace Oblatix.ManicTime.Common.ActivityTimelines.GroupLists
             return new GroupList
             {
                 GroupListId = dbGroupList.GroupListId,
+                Timeline = timelines[dbGroupList.TimelineId],
                 SourceId = dbGroupList.GroupListId.ToString(),
                 Groups = (dbItems ?? new GroupListItemTable.DbGroupListItem[0]).Select(i => groups[i.GroupId]).ToArray()
             };

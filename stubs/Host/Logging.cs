@@ -15,6 +15,11 @@ namespace Oblatix.ManicTime.Shared.Logging
             Write("ERROR", ex.ToString());
         }
 
+        public static void WriteError(string format, params object[] args)
+        {
+            Write("ERROR", string.Format(format, args));
+        }
+
         public static void WriteInfo(string format, params object[] args)
         {
             Write("INFO", args.Length == 0 ? format : string.Format(format, args));

@@ -41,6 +41,7 @@ namespace Oblatix.ManicTime.Shared.Plugins
     {
         void RegisterInstance<T>(T instance);
         void RegisterInstance<T>();
+        void RegisterInstance<TImplementation, TService>() where TImplementation : TService;
     }
 }
 
@@ -86,9 +87,23 @@ namespace Oblatix.ManicTime.Shared.Ioc
             RegisterInstance<IObjectBuilder>(this);
         }
 
+        /// <summary>
+        /// T is built through the container when it is first asked for, once.
+        /// </summary>
         public void RegisterInstance<T>()
         {
-            RegisterInstance((T)Build(typeof(T)));
+            RegisterInstance<T, T>();
+        }
+
+        public void RegisterInstance<TImplementation, TService>() where TImplementation : TService
+        {
+            lock (_instances)
+            {
+                List<object> instances;
+                if (!_instances.TryGetValue(typeof(TService), out instances))
+                    _instances[typeof(TService)] = instances = new List<object>();
+                instances.Add(new Lazy<object>(() => Build(typeof(TImplementation))));
+            }
         }
 
         public IEnumerable<Type> RegisteredTypes
@@ -108,11 +123,16 @@ namespace Oblatix.ManicTime.Shared.Ioc
 
         public IEnumerable<object> GetAllInstances(Type type)
         {
+            List<object> instances;
             lock (_instances)
-            {
-                List<object> instances;
-                return _instances.TryGetValue(type, out instances) ? instances.ToArray() : new object[0];
-            }
+                instances = _instances.TryGetValue(type, out instances) ? instances.ToList() : new List<object>();
+            return instances.Select(Unwrap).ToArray();
+        }
+
+        private static object Unwrap(object instance)
+        {
+            var lazy = instance as Lazy<object>;
+            return lazy == null ? instance : lazy.Value;
         }
 
         public void RegisterInstance<T>(T instance)
@@ -133,12 +153,15 @@ namespace Oblatix.ManicTime.Shared.Ioc
 
         public object Resolve(Type type)
         {
+            object instance = null;
             lock (_instances)
             {
                 List<object> instances;
                 if (_instances.TryGetValue(type, out instances))
-                    return instances.Last();
+                    instance = instances.Last();
             }
+            if (instance != null)
+                return Unwrap(instance);
             if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(Func<>))
             {
                 return GetType().GetMethod(nameof(MakeFactory), BindingFlags.NonPublic | BindingFlags.Instance)

@@ -19,6 +19,7 @@ namespace Oblatix.ManicTime.Common.TagSources.LocalTagTimeline
             // that depends on them is resolved.
             serviceRegistry.RegisterInstance<LocalTagTimelineRepository>();
             serviceRegistry.RegisterInstance<SqlLocalTagTimelineCommands, IDbLocalTagTimelineCommands>();
+            tagSourceService.RegisterTagSource("ManicTime.TagSource.LocalTagTimeline", serviceLocator.GetInstance<LocalTagTimelineTagSource>());
             eventHub.Subscribe<TagSourceServiceInitializedEvent>(this.OnTagSourceServiceInitialized);
 
             serviceRegistry.RegisterInstance<TagCleaner>();
