@@ -15,6 +15,9 @@ using Oblatix.ManicTime.Client.ActivityTimelines;
 using Oblatix.ManicTime.Client.Main.Plugins;
 using Oblatix.ManicTime.Client.Views.DayView;
 using Oblatix.ManicTime.Common;
+using Oblatix.ManicTime.Common.Servers;
+using Oblatix.ManicTime.Common.Servers.Repositories;
+using Oblatix.ManicTime.Common.TagSources;
 using Oblatix.ManicTime.Plugins;
 using Oblatix.ManicTime.Plugins.Activities;
 using Oblatix.ManicTime.Plugins.Timelines;
@@ -29,7 +32,8 @@ namespace PluginHost
         private const string Usage = "Usage: PluginHost [--data <dir>] track <plugin.dll>...\n" +
                                      "       PluginHost [--data <dir>] plugins <plugin.dll>...\n" +
                                      "       PluginHost [--data <dir>] day <plugin.dll> <timeline.xml> <from> <to>\n" +
-                                     "       PluginHost [--data <dir>] search <plugin.dll> <timeline.xml> <first day> <last day> [query]";
+                                     "       PluginHost [--data <dir>] search <plugin.dll> <timeline.xml> <first day> <last day> [query]\n" +
+                                     "       PluginHost [--data <dir>] tags [--database <file>] [--server <url>]... <plugin.dll>...";
 
         public static int Main(string[] args)
         {
@@ -47,17 +51,23 @@ namespace PluginHost
                 return 1;
             }
 
-            var container = ClientHost.CreateContainer(Path.GetFullPath(dataDir));
+            var databaseFile = TakeOption(arguments, "--database").SingleOrDefault();
+            var servers = TakeOption(arguments, "--server");
+            var container = ClientHost.CreateContainer(Path.GetFullPath(dataDir), databaseFile);
+            container.GetInstance<ServerRepository>().Servers.AddRange(servers.Select((url, i) => new Server { ServerId = i + 1, Url = url, SyncTagsFromServer = true }));
             var hostServices = container.RegisteredTypes.ToArray();
             var manager = new PluginManager(container, container.GetInstance<IGlobalAppSettingsSnapshot>());
             var verb = arguments[0];
-            var pluginFiles = verb == "track" || verb == "plugins" ? arguments.Skip(1) : arguments.Skip(1).Take(1);
+            var pluginFiles = verb == "track" || verb == "plugins" || verb == "tags" ? arguments.Skip(1) : arguments.Skip(1).Take(1);
             var plugins = pluginFiles.SelectMany(manager.Load).ToArray();
 
             switch (verb)
             {
                 case "track":
                     Track(container, Console.In);
+                    break;
+                case "tags":
+                    Tags(container);
                     break;
                 case "plugins":
                     PrintRegistrations(container, plugins, hostServices);
@@ -76,6 +86,36 @@ namespace PluginHost
             foreach (var plugin in plugins.OfType<IDisposable>())
                 plugin.Dispose();
             return 0;
+        }
+
+        private static List<string> TakeOption(List<string> arguments, string name)
+        {
+            var values = new List<string>();
+            int index;
+            while ((index = arguments.IndexOf(name)) >= 0 && index + 1 < arguments.Count)
+            {
+                values.Add(arguments[index + 1]);
+                arguments.RemoveRange(index, 2);
+            }
+            return values;
+        }
+
+        /// <summary>
+        /// Starts the tag source service as the host does, waits for the sources to fill the
+        /// cache, and prints each instance with the tags and notes in its cache.
+        /// </summary>
+        private static void Tags(ServiceContainer container)
+        {
+            var tagSourceService = container.GetInstance<TagSourceService>();
+            tagSourceService.Start();
+            Thread.Sleep(1500);
+            var cache = container.GetInstance<ITagSourceCache>();
+            foreach (var instance in tagSourceService.GetTagSourceInstances())
+            {
+                Console.WriteLine("{0} ({1})", instance.Name, instance.TagSource?.ServiceInfo.Id);
+                foreach (var item in cache.Get(instance.Id) ?? new TagSourceItem[0])
+                    Console.WriteLine("  {0}{1}", string.Join(", ", item.Tags), item.Notes == null ? "" : "  notes=" + item.Notes);
+            }
         }
 
         private static DateTime ParseDate(string text)

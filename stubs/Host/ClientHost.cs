@@ -51,7 +51,9 @@ namespace Oblatix.ManicTime.Client
             container.RegisterInstance<IDbConnectionPool>(new ClientDatabaseConnectionPool(databaseFile ?? Path.Combine(dataDir, "ManicTime.db")));
             container.RegisterInstance<IEventHub>(new EventHub());
             container.RegisterInstance<ITagSourceCache>(new TagSourceCache());
-            container.RegisterInstance<IServerRepository>(new ServerRepository());
+            var serverRepository = new ServerRepository();
+            container.RegisterInstance(serverRepository);
+            container.RegisterInstance<IServerRepository>(serverRepository);
             container.RegisterInstance<IWebClientService>(new WebClientService());
             container.RegisterInstance<IDbCommandFactory>(new DbCommandFactory());
             container.RegisterInstance<Func<IUnitOfWork>>(() => new UnitOfWork());

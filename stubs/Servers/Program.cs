@@ -13,10 +13,13 @@ namespace StandInServers
                 server = new EwsServer(int.Parse(args[1]), args[2], args[3], args[4]);
             else if (args.Length == 3 && args[0] == "google")
                 server = new GoogleCalendarServer(int.Parse(args[1]), args[2]);
+            else if (args.Length == 3 && args[0] == "tags")
+                server = new TagServer(int.Parse(args[1]), args[2]);
             else
             {
                 Console.WriteLine("Usage: StandInServers ews <port> <items.xml> <username> <password>");
                 Console.WriteLine("       StandInServers google <port> <calendars.json>");
+                Console.WriteLine("       StandInServers tags <port> <combinations.txt>");
                 return 1;
             }
             Console.WriteLine("Listening on 127.0.0.1:{0}", args[1]);
