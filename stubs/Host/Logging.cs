@@ -1,6 +1,7 @@
 // Stand-in for the host's application log: appends lines to one log file.
 using System;
 using System.IO;
+using Oblatix.ManicTime.Shared;
 
 namespace Oblatix.ManicTime.Shared.Logging
 {
@@ -9,6 +10,18 @@ namespace Oblatix.ManicTime.Shared.Logging
         private static readonly object SyncRoot = new object();
 
         public static string FilePath { get; set; } = Path.Combine(Path.GetTempPath(), "ManicTimeHost.log");
+        public static LogEntryType LoggingLevel { get; set; } = LogEntryType.Info;
+
+        public static void Initialize(IGlobalAppSettingsSnapshot settings, string filePath)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(filePath));
+            FilePath = filePath;
+        }
+
+        public static void WriteStartupInfo()
+        {
+            WriteInfo("Started {0} {1}", AppDomain.CurrentDomain.FriendlyName, Environment.Version);
+        }
 
         public static void WriteError(Exception ex)
         {

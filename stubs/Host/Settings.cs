@@ -7,8 +7,23 @@ namespace Oblatix.ManicTime.Common
 {
     public class ApplicationSettings
     {
+        public ApplicationSettings()
+        {
+        }
+
+        /// <summary>
+        /// Reads the local settings from LocalSettings.xml in the local settings folder.
+        /// </summary>
+        public ApplicationSettings(StartupArguments startupArguments, Shared.ManicTimeSettings manicTimeSettings, Func<string, SettingsFileRepository> createSettingsFileRepository)
+        {
+            LocalSettings = createSettingsFileRepository(Path.Combine(LocalSettingsFolder, "LocalSettings.xml")).Load<LocalSettings>();
+        }
+
         public string LocalSettingsFolder { get; set; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ManicTime");
         public string InstanceName { get; set; } = "ManicTime";
+        public LocalSettings LocalSettings { get; private set; } = new LocalSettings();
+        public bool HardwareAccelerationDisabled { get; set; }
+        public string LogsFolder { get { return Path.Combine(LocalSettingsFolder, "Logs"); } }
     }
 
     public static class DirectoryVariablesResolver
