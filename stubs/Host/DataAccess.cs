@@ -78,6 +78,7 @@ namespace Oblatix.ManicTime.Shared.Database
 
         public IDbConnection GetConnection()
         {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_path)));
             var connection = new SqlCeConnection("Data Source=" + _path);
             connection.Open();
             if (connection.ExecuteScalar<int>("select count(*) from sqlite_master", new KeyValuePair<string, object>[0]) == 0)
