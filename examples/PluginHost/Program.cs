@@ -222,7 +222,7 @@ namespace PluginHost
             PrintSourceTypeEntries("day view loaders:", sourceTypes.DayViewLoaders.ToDictionary(e => e.Key, e => e.Value.GetType().Name));
             PrintSourceTypeEntries("day view updaters:", sourceTypes.DayViewUpdaters.ToDictionary(e => e.Key, e => e.Value.GetType().Name));
             PrintSourceTypeEntries("activity fetchers:", sourceTypes.ActivityFetchers.ToDictionary(e => e.Key, e => e.Value.GetType().Name));
-            PrintSourceTypeEntries("wizard view model factories:", sourceTypes.AddTimelineViewModelFactories.ToDictionary(e => e.Key, e => e.Value.Method.ReturnType.Name));
+            PrintSourceTypeEntries("wizard view model factories:", sourceTypes.AddTimelineViewModelFactories.ToDictionary(e => e.Key, e => e.Value().GetType().Name));
             Console.WriteLine("day commands:");
             foreach (var command in container.GetInstance<DayCommandRegistry>().Commands)
                 Console.WriteLine("  {0} {1} {2}", command.Item2, command.Item3?.ToString() ?? "-", command.Item1.Name);
