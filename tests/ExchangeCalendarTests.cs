@@ -1,11 +1,8 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using ClientPlugins.Timelines.ExchangeCalendar;
 using Oblatix.ManicTime.Client.ActivityTimelines;
-using Oblatix.ManicTime.Client.Views.DayView;
 using Oblatix.ManicTime.Common;
 using Oblatix.ManicTime.Common.Plugins.Timelines.Generic.GenericSingleGroup;
 using Oblatix.ManicTime.Plugins.Activities;
@@ -62,16 +59,12 @@ namespace Tests
         {
             var timeline = NewTimeline("secret");
             var loader = _host.Container.GetInstance<SourceTypeRegistry>().DayViewLoaders["ManicTime/ExchangeCalendar"];
-            Dictionary<Timeline, DayViewLoadResult> result = null;
-            var loaded = new ManualResetEvent(false);
 
-            loader.BeginLoad(new Dictionary<Timeline, object> { { timeline, null } }, new DateTime(2026, 12, 14), new DateTime(2026, 12, 15),
-                (r, e) => { result = r; loaded.Set(); });
+            var result = TestHost.LoadDay(loader.BeginLoad, timeline);
 
-            Assert.True(loaded.WaitOne(10000));
             Assert.Equal(new[] { "Holiday", "Standup (Room 1) [Work, Team]", "Late" },
-                result[timeline].Activities.OrderBy(a => a.StartTime).Select(a => a.DisplayName));
-            Assert.All(result[timeline].Activities, a => Assert.Equal("Exchange", a.Group.DisplayName));
+                result.Activities.OrderBy(a => a.StartTime).Select(a => a.DisplayName));
+            Assert.All(result.Activities, a => Assert.Equal("Exchange", a.Group.DisplayName));
         }
 
         [Fact]
@@ -79,16 +72,8 @@ namespace Tests
         {
             var timeline = NewTimeline("wrong");
             var loader = _host.Container.GetInstance<SourceTypeRegistry>().DayViewLoaders["ManicTime/ExchangeCalendar"];
-            Exception error = null;
-            Dictionary<Timeline, DayViewLoadResult> result = null;
-            var loaded = new ManualResetEvent(false);
 
-            loader.BeginLoad(new Dictionary<Timeline, object> { { timeline, null } }, new DateTime(2026, 12, 14), new DateTime(2026, 12, 15),
-                (r, e) => { result = r; error = e; loaded.Set(); });
-
-            Assert.True(loaded.WaitOne(10000));
-            Assert.Contains("401", error.Message);
-            Assert.Null(result[timeline]);
+            Assert.Contains("401", Assert.ThrowsAny<Exception>(() => TestHost.LoadDay(loader.BeginLoad, timeline)).Message);
         }
 
         [Fact]

@@ -1,16 +1,12 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using ClientPlugins.Timelines.GoogleCalendar;
 using Google.Apis.Calendar.v3.Data;
 using Oblatix.ManicTime.Client.ActivityTimelines;
-using Oblatix.ManicTime.Client.Views.DayView;
 using Oblatix.ManicTime.Common;
 using Oblatix.ManicTime.Plugins.Activities;
 using Oblatix.ManicTime.Plugins.Groups;
-using Oblatix.ManicTime.Plugins.Timelines;
 using StandInServers;
 using Xunit;
 
@@ -46,14 +42,8 @@ namespace Tests
             var timeline = (GoogleCalendarTimeline)host.Container.GetInstance<ITimelineFactory>().Create("ManicTime/GoogleCalendar", "ManicTime/GoogleCalendar");
             timeline.CalendarsToShow = new[] { "work", "home" };
             var loader = host.Container.GetInstance<SourceTypeRegistry>().DayViewLoaders["ManicTime/GoogleCalendar"];
-            Dictionary<Timeline, DayViewLoadResult> result = null;
-            var loaded = new ManualResetEvent(false);
 
-            loader.BeginLoad(new Dictionary<Timeline, object> { { timeline, null } }, new DateTime(2026, 12, 14), new DateTime(2026, 12, 15),
-                (r, e) => { result = r; loaded.Set(); });
-
-            Assert.True(loaded.WaitOne(10000));
-            var activities = result[timeline].Activities.OrderBy(a => a.StartTime).ThenBy(a => a.DisplayName).ToArray();
+            var activities = TestHost.LoadDay(loader.BeginLoad, timeline).Activities.OrderBy(a => a.StartTime).ThenBy(a => a.DisplayName).ToArray();
             Assert.Equal(new[] { "Conference", "Holiday", "Standup", "Dentist" }, activities.Select(a => a.DisplayName));
             Assert.Equal("daily", activities[2].AdditionalData);
             Assert.Equal("Work", activities[2].Group.DisplayName);

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data.SqlServerCe;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using ClientPlugins.Timelines.ManicTimeDatabase;
 using Oblatix.ManicTime.Client.ActivityTimelines;
 using Oblatix.ManicTime.Client.Views.DayView;
@@ -60,29 +59,15 @@ namespace Tests
             return timeline;
         }
 
-        private DayViewLoadResult Load(Timeline timeline, object timestamp, bool update)
+        private DayViewLoadResult Load(Timeline timeline)
         {
-            var loader = _host.Container.GetInstance<SourceTypeRegistry>().DayViewLoaders["ManicTime/ManicTimeDatabase"];
-            var updater = _host.Container.GetInstance<SourceTypeRegistry>().DayViewUpdaters["ManicTime/ManicTimeDatabase"];
-            DayViewLoadResult result = null;
-            Exception error = null;
-            var loaded = new ManualResetEvent(false);
-            Action<Dictionary<Timeline, DayViewLoadResult>, Exception> done = (r, e) => { result = r[timeline]; error = e; loaded.Set(); };
-            var timelines = new Dictionary<Timeline, object> { { timeline, timestamp } };
-            if (update)
-                updater.BeginUpdate(timelines, new DateTime(2026, 12, 14), new DateTime(2026, 12, 15), done);
-            else
-                loader.BeginLoad(timelines, new DateTime(2026, 12, 14), new DateTime(2026, 12, 15), done);
-            Assert.True(loaded.WaitOne(10000));
-            if (error != null)
-                throw error;
-            return result;
+            return TestHost.LoadDay(_host.Container.GetInstance<SourceTypeRegistry>().DayViewLoaders["ManicTime/ManicTimeDatabase"].BeginLoad, timeline);
         }
 
         [Fact]
         public void DayViewShowsTheSourceTimelinesActivities()
         {
-            var result = Load(NewTimeline(MakeDatabase(Data)), null, false);
+            var result = Load(NewTimeline(MakeDatabase(Data)));
 
             Assert.Equal(new[] { "Acme, Billable", "Acme" }, result.Activities.OrderBy(a => a.StartTime).Select(a => a.DisplayName));
             Assert.All(result.Activities, a => Assert.Equal("Acme", a.Group.DisplayName));
@@ -93,7 +78,8 @@ namespace Tests
         [Fact]
         public void UpdateGivesWhatChangedSinceTheTimestamp()
         {
-            var result = Load(NewTimeline(MakeDatabase(Data)), 1, true);
+            var result = TestHost.LoadDay(_host.Container.GetInstance<SourceTypeRegistry>().DayViewUpdaters["ManicTime/ManicTimeDatabase"].BeginUpdate,
+                NewTimeline(MakeDatabase(Data)), 1);
 
             Assert.Equal(new[] { "support call" }, result.Activities.Select(a => a.AdditionalData));
             Assert.Equal(9, result.DeletedEntities.Single().EntityId);
@@ -106,7 +92,7 @@ namespace Tests
             var reader = _host.Container.GetInstance<ManicTimeDatabaseReader>();
 
             Assert.Throws<InvalidDatabaseVersionException>(() => reader.OpenConnection(path));
-            Assert.Throws<InvalidDatabaseVersionException>(() => Load(NewTimeline(path), null, false));
+            Assert.Throws<InvalidDatabaseVersionException>(() => Load(NewTimeline(path)));
         }
 
         [Fact]

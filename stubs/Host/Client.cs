@@ -2,9 +2,8 @@
 // the plug-ins register so that the example host can list it and call it.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Xml.Serialization;
+using Oblatix.ManicTime.Shared.Xml;
 using Oblatix.ManicTime.Client.Plugins;
 using Oblatix.ManicTime.Client.Views.DayView;
 using Oblatix.ManicTime.Plugins.Activities;
@@ -175,7 +174,7 @@ namespace Oblatix.ManicTime.Plugins.Timelines
     /// </summary>
     public class TextDataSerializer<T> where T : class, new()
     {
-        private static readonly XmlSerializer Serializer = new XmlSerializer(typeof(T));
+        private readonly MemoryXmlSerializer<T> _serializer = new MemoryXmlSerializer<T>();
         private T _data;
 
         public T Data
@@ -185,18 +184,8 @@ namespace Oblatix.ManicTime.Plugins.Timelines
 
         public string TextData
         {
-            get
-            {
-                using (var writer = new StringWriter())
-                {
-                    Serializer.Serialize(writer, Data);
-                    return writer.ToString();
-                }
-            }
-            set
-            {
-                _data = string.IsNullOrEmpty(value) ? new T() : (T)Serializer.Deserialize(new StringReader(value));
-            }
+            get { return _serializer.Serialize(Data); }
+            set { _data = string.IsNullOrEmpty(value) ? new T() : _serializer.Deserialize(value); }
         }
 
         public void SetValue(Func<bool> isEqual, Action setValue)

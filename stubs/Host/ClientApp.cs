@@ -4,10 +4,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
-using System.Xml.Serialization;
 using Oblatix.ManicTime.Client.Main.Logic;
 using Oblatix.ManicTime.Common;
 using Oblatix.ManicTime.Common.ErrorReports;
@@ -38,11 +36,7 @@ namespace Oblatix.ManicTime.Shared
 
         public static ManicTimeSettings Load()
         {
-            var path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ManicTimeSettings.xml");
-            if (!File.Exists(path))
-                return new ManicTimeSettings();
-            using (var stream = File.OpenRead(path))
-                return (ManicTimeSettings)new XmlSerializer(typeof(ManicTimeSettings)).Deserialize(stream);
+            return SettingsFileRepositoryFactory.Create(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ManicTimeSettings.xml")).Load<ManicTimeSettings>();
         }
     }
 
@@ -150,10 +144,7 @@ namespace Oblatix.ManicTime.Shared.SystemInformation
 
         public SystemInfo(string[] args, string startupArguments)
         {
-            Arguments = args.Concat((startupArguments ?? "").Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)).ToArray();
         }
-
-        public string[] Arguments { get; private set; }
     }
 
     public class WindowsSystemInfo : SystemInfo
@@ -234,10 +225,7 @@ namespace Oblatix.ManicTime.Common
     {
         public StartupArguments(string[] args, string startupArguments)
         {
-            Arguments = args.Concat((startupArguments ?? "").Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)).ToArray();
         }
-
-        public string[] Arguments { get; private set; }
     }
 
     public class LocalSettings
@@ -259,10 +247,7 @@ namespace Oblatix.ManicTime.Common
 
         public T Load<T>() where T : new()
         {
-            if (!File.Exists(_path))
-                return new T();
-            using (var stream = File.OpenRead(_path))
-                return (T)new XmlSerializer(typeof(T)).Deserialize(stream);
+            return File.Exists(_path) ? new Shared.Xml.MemoryXmlSerializer<T>().Deserialize(File.ReadAllText(_path)) : new T();
         }
     }
 

@@ -97,13 +97,7 @@ namespace Oblatix.ManicTime.Shared.Ioc
 
         public void RegisterInstance<TImplementation, TService>() where TImplementation : TService
         {
-            lock (_instances)
-            {
-                List<object> instances;
-                if (!_instances.TryGetValue(typeof(TService), out instances))
-                    _instances[typeof(TService)] = instances = new List<object>();
-                instances.Add(new Lazy<object>(() => Build(typeof(TImplementation))));
-            }
+            Add(typeof(TService), new Lazy<object>(() => Build(typeof(TImplementation))));
         }
 
         public IEnumerable<Type> RegisteredTypes
@@ -137,11 +131,16 @@ namespace Oblatix.ManicTime.Shared.Ioc
 
         public void RegisterInstance<T>(T instance)
         {
+            Add(typeof(T), instance);
+        }
+
+        private void Add(Type type, object instance)
+        {
             lock (_instances)
             {
                 List<object> instances;
-                if (!_instances.TryGetValue(typeof(T), out instances))
-                    _instances[typeof(T)] = instances = new List<object>();
+                if (!_instances.TryGetValue(type, out instances))
+                    _instances[type] = instances = new List<object>();
                 instances.Add(instance);
             }
         }
